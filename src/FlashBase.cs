@@ -104,9 +104,9 @@ namespace Flash
 
 
 
-            // Once address reaches HighAddress, the expected reply resets to 0 and LastTime is
+            // Once address passes HighAddress, the expected reply resets to 0 and LastTime is
             // set.
-            if(address >= data.HighAddress)
+            if(address > data.HighAddress)
             {
                 expectedBuffer = 0;
                 flash.LastTime = true;

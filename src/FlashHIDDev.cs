@@ -171,8 +171,8 @@ namespace Flash
             int lastProgressReport = -1;
 
             Stopwatch timeout = new Stopwatch();
-            // The loop condition is strict, so it exits once outputAddress reaches HighAddress.
-            while (outputAddress < data.HighAddress)
+            // HighAddress is inclusive, so the loop exits once outputAddress passes it.
+            while (outputAddress <= data.HighAddress)
             {
                 if (worker.CancellationPending)
                 {
