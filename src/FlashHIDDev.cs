@@ -96,6 +96,7 @@ namespace Flash
                     if (!hidDevice.Open(current))
                     {
                         worker.ReportProgress(0, "Failed to open HID device.");
+                        hidDevice = null;
                         return false;
                     }
 

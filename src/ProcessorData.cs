@@ -23,9 +23,9 @@ namespace Flash
 
         public ProcessorData()
         {
-            // Only the first 50000 bytes are preset to 0xFF, matching the padding value used for
-            // unsent bytes.
-            for (int i = 0; i < (50000); i++)
+            // Every byte is preset to 0xFF, matching the padding value used for unsent bytes, so
+            // gaps between records are sent as padding.
+            for (int i = 0; i < (MaxTargetSize); i++)
             {
                 target[i] = 0xff;
             }

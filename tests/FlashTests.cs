@@ -79,15 +79,15 @@ namespace Flash.Tests
         {
             byte[] first = Bytes(300, 1), low = Bytes(40, 2), high = Bytes(52, 3);
             string status = Flash(Image(0x08000000, first).Append(EndOfFile)
-                .Concat(Image(0, low)).Concat(Image(0x200, high)).Append(EndOfFile), debug: true);
+                .Concat(Image(0, low)).Concat(Image(0xC400, high)).Append(EndOfFile), debug: true);
 
             Assert.StartsWith("Data sent successfully", status);
             Assert.Equal(100, ((ProgressBar)Find("progressBar")).Value);
             Assert.Equal("103E", Find("VID").Text);
             Assert.Equal(first, File.ReadAllBytes("processor0-08000000.bin"));
-            byte[] second = Enumerable.Repeat((byte)0xFF, 0x200 + high.Length).ToArray();
+            byte[] second = Enumerable.Repeat((byte)0xFF, 0xC400 + high.Length).ToArray();
             low.CopyTo(second, 0);
-            high.CopyTo(second, 0x200);
+            high.CopyTo(second, 0xC400);
             Assert.Equal(second, File.ReadAllBytes("processor1-00000000.bin"));
         }
 
