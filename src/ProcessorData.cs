@@ -17,7 +17,7 @@ namespace Flash
         /// IsEmpty checks for.
         /// </summary>
         private uint lowAddress = MaxTargetSize;
-        private uint highAddress = 0;
+        private uint highAddress = MinHighAddress;
         private byte[] target = new byte[MaxTargetSize];
         private int targetProcessor = 0;
 
@@ -25,11 +25,10 @@ namespace Flash
         {
             // Every byte is preset to 0xFF, matching the padding value used for unsent bytes, so
             // gaps between records are sent as padding.
-            for (int i = 0; i < (MaxTargetSize); i++)
+            for (int i = 0; i < MaxTargetSize; i++)
             {
                 target[i] = 0xff;
             }
-            return;
         }
 
         /// <summary>
@@ -60,7 +59,7 @@ namespace Flash
         /// <summary>
         /// Gets if the low and high address values are default(unset).
         /// </summary>
-        public bool IsEmpty => HighAddress == 0 && LowAddress == MaxTargetSize;
+        public bool IsEmpty => HighAddress == MinHighAddress && LowAddress == MaxTargetSize;
 
         /// <summary>
         /// Shrinks Target to just the inclusive LowAddress..HighAddress range. When LowAddress is
