@@ -37,11 +37,11 @@ namespace Flash
             }
 
             // Total number of bytes to download
-            uint nn = (1 + data.HighAddress - data.LowAddress);
-            report_buffer[63] = (byte)((nn >> 0) & 0xff);
-            report_buffer[62] = (byte)((nn >> 8) & 0xff);
-            report_buffer[61] = (byte)((nn >> 16) & 0xff);
-            report_buffer[60] = (byte)((nn >> 24) & 0xff);
+            uint byteCount = 1 + data.HighAddress - data.LowAddress;
+            report_buffer[63] = (byte)((byteCount >> 0) & 0xff);
+            report_buffer[62] = (byte)((byteCount >> 8) & 0xff);
+            report_buffer[61] = (byte)((byteCount >> 16) & 0xff);
+            report_buffer[60] = (byte)((byteCount >> 24) & 0xff);
 
             report_buffer[59] = (byte)((data.LowAddress >> 0) & 0xff);
             report_buffer[58] = (byte)((data.LowAddress >> 8) & 0xff);
