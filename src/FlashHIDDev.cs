@@ -272,19 +272,17 @@ namespace Flash
             int reportLength = inputReport.Length;
             hidDevice.Read(inputReport);
 
-            int bytes_read = reportLength;
             uint temp = 0;
-            int i;
-            for (i = 1; i < reportLength; i++)
+            for (int i = 1; i < reportLength; i++)
             {
                 temp <<= 8;
-                temp += (uint)(inputReport[i]);
+                temp += inputReport[i];
             }
 
             flash.TestVal++;
             if (debug)
             {
-                worker.ReportProgress(0, new ProgressReport("Report", string.Format("{0} {1}", temp.ToString("X8"), bytes_read)));
+                worker.ReportProgress(0, new ProgressReport("Report", string.Format("{0} {1}", temp.ToString("X8"), reportLength)));
                 worker.ReportProgress(0, new ProgressReport("Reads", flash.TestVal.ToString()));
             }
 
